@@ -44,12 +44,12 @@ static class TestEnv
         return f;
     }
 
-    public static string Run(string file, string args)
+    public static string Run(string file, params string[] args)
     {
         var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p.WaitForExit();
-        if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {args}: {o}");
+        if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {string.Join(" ", args)}: {o}");
         return o;
     }
 }
@@ -64,10 +64,10 @@ public sealed class TestLan
 
     public TestLan()
     {
-        TestEnv.Run("bash", """
-            -ec '
+        TestEnv.Run("bash", "-ec", """
             ip link show mkbr0 >/dev/null 2>&1 || ip link add mkbr0 type bridge
             ip addr replace 10.213.0.1/29 dev mkbr0
+            ip link show mkanc >/dev/null 2>&1 || { ip link add mkanc type veth peer name mkancp; ip link set mkancp up; ip link set mkanc master mkbr0 up; } # keeps the bridge up
             ip link set mkbr0 up
             for i in 1 2 3; do
               ip netns list | grep -qw mkh$i || ip netns add mkh$i
@@ -75,12 +75,12 @@ public sealed class TestLan
               ip -n mkh$i link set eth0 address 4c:5e:0c:00:00:0$i
               ip -n mkh$i addr replace 10.213.0.$((i+1))/29 dev eth0
               ip -n mkh$i link set lo up
-            done'
+            done
             """);
         Set(1, true); Set(2, true); Set(3, false);
     }
 
-    public static void Set(int host, bool up) => TestEnv.Run("ip", $"-n mkh{host} link set eth0 {(up ? "up" : "down")}");
+    public static void Set(int host, bool up) => TestEnv.Run("ip", "-n", $"mkh{host}", "link", "set", "eth0", up ? "up" : "down");
 }
 
 [Xunit.CollectionDefinition("lan")]
