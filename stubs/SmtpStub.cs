@@ -47,8 +47,9 @@ public sealed class SmtpStub : IDisposable
             {
                 case "EHLO": case "HELO": await w.WriteLineAsync("250-stub\r\n250 AUTH LOGIN"); break;
                 case "AUTH":
-                    await w.WriteLineAsync("334 VXNlcm5hbWU6");
-                    var user = B64(await r.ReadLineAsync() ?? "");
+                    var parts = line.Split(' ');
+                    if (parts.Length < 3) await w.WriteLineAsync("334 VXNlcm5hbWU6");
+                    var user = B64(parts.Length >= 3 ? parts[2] : await r.ReadLineAsync() ?? "");
                     await w.WriteLineAsync("334 UGFzc3dvcmQ6");
                     var pass = B64(await r.ReadLineAsync() ?? "");
                     authed = user == state["user"]?.ToString() && pass == state["password"]?.ToString();
