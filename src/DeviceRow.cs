@@ -53,6 +53,8 @@ public sealed partial class DeviceRow : ObservableObject
         LinkKind.Wired => Loc.T("LinkWired"),
         LinkKind.Wifi => Loc.T("LinkWifi"),
         LinkKind.Virtual => Loc.T("LinkVirtual"),
+        LinkKind.Wifi2G => Loc.T("LinkWifi2G"),
+        LinkKind.Wifi5G => Loc.T("LinkWifi5G"),
         _ => Loc.T("LinkUnknown"),
     };
 

@@ -58,7 +58,7 @@ public partial class ImportPreviewWindow : Window
     private void Grid_CellEditEnding(object? sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
         => Dispatcher.BeginInvoke(new System.Action(UpdateCount));
 
-    public (int set, int replaced) Result { get; private set; }
+    public (int written, int unchanged) Result { get; private set; }
 
     private void Apply_Click(object sender, RoutedEventArgs e)
     {

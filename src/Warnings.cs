@@ -7,8 +7,6 @@ using MrezhovaKarta.Core.Storage;
 
 namespace MrezhovaKarta.App;
 
-public sealed record WarningItem(string Text, bool Red);
-
 /// <summary>Положенията, които заслужават внимание — за балончето и модала.
 /// Червено = мрежово проблем; останалото е информация.</summary>
 public static class Warnings

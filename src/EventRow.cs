@@ -1,0 +1,6 @@
+using MrezhovaKarta.Core.Models;
+
+namespace MrezhovaKarta.App;
+
+/// <summary>Ред от събитията (прегледът и историята в картата на устройството).</summary>
+public sealed record EventRow(string Time, string Text, EventKind Kind);
