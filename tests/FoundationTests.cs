@@ -111,4 +111,38 @@ public class FoundationTests
         var bytes = Convert.FromBase64String(p); bytes[^1] ^= 1;
         Assert.Null(Secrets.Unprotect(Convert.ToBase64String(bytes)));
     }
+
+    [Fact]
+    public async Task Engine_keeps_its_settings_and_loads_the_saved_name_rules()
+    {
+        var db = TestEnv.NewDb();
+        db.SetSetting("name_rules", "AA:00:00:00:00:* = Камера"); // as MainWindow.SaveSettings_Click
+        await using (var first = new Engine(db))
+        {
+            first.ScanInterval = TimeSpan.FromSeconds(90);
+            first.ExtraSubnets = "10.9.0.0/24";
+            first.Inventory.Update(new Device { Mac = "AA:00:00:00:00:01" });
+        }
+        NameRules.Load("");
+        await using var e = new Engine(db);
+        Assert.Equal((90, "10.9.0.0/24"), ((int)e.ScanInterval.TotalSeconds, e.ExtraSubnets));
+        Assert.Equal("Камера", Inventory.DisplayName(e.Inventory.Get("AA:00:00:00:00:01")!));
+        NameRules.Load("");
+    }
+
+    [Fact]
+    public void Renamed_and_forgotten_devices_stay_so_in_the_db()
+    {
+        var db = TestEnv.NewDb();
+        var inv = new Inventory(db);
+        int changed = 0;
+        inv.Changed += () => changed++;
+        inv.Update(new Device { Mac = "AA:00:00:00:00:01", ManualName = "Принтер" });
+        inv.Update(new Device { Mac = "AA:00:00:00:00:02" });
+        inv.Remove("AA:00:00:00:00:02");
+        var again = new Inventory(db);
+        Assert.Equal("Принтер", Inventory.DisplayName(again.Get("AA:00:00:00:00:01")!));
+        Assert.Null(again.Get("AA:00:00:00:00:02"));
+        Assert.Equal(3, changed);
+    }
 }

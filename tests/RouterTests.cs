@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using MrezhovaKarta.Core;
 using MrezhovaKarta.Core.Models;
+using MrezhovaKarta.Core.Routers;
 using MrezhovaKarta.Core.Security;
 using MrezhovaKarta.Stubs;
 using Xunit;
@@ -144,5 +145,18 @@ public class RouterTests
         Assert.Null(WifiInsights.Better(d, best, now, 12));
         d.ApSource = ApSource.Excluded;
         Assert.Null(WifiInsights.Better(d, best, now));
+    }
+
+    [Fact]
+    public void Random_macs_that_no_readable_ap_lists_are_placed_by_exclusion_on_the_ap_mode_unit()
+    {
+        var phone = new Device { Mac = "DA:00:00:00:00:01", Online = true };
+        var listed = new Device { Mac = "AA:00:00:00:00:02", Online = true };
+        var reading = new RouterReading { Host = "10.0.0.2", Ok = true };
+        reading.Clients.Add(new WifiClient(listed.Mac, "wlan1", "Дом", -60));
+        WifiAssociator.Apply(TestEnv.NewDb(), [phone, listed], new Dictionary<string, RouterReading> { ["10.0.0.2"] = reading },
+            [new RouterConfig { Kind = RouterKind.Vendor, Host = "10.0.0.3" }], "10.0.0.1", DateTime.UtcNow);
+        Assert.Equal(("10.0.0.3", ApSource.Excluded, LinkKind.Wifi), (phone.ApHost, phone.ApSource, WifiAssociator.EffectiveLink(phone)));
+        Assert.Equal(("10.0.0.2", ApSource.Snmp), (listed.ApHost, listed.ApSource));
     }
 }
