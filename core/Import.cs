@@ -108,7 +108,7 @@ public sealed class SetupImportResult
     public List<string> Notes { get; } = [];
 }
 
-/// <summary>Настройка от JSON (формата е в README.md): имена, рутери, планирани рестарти, очаквани точки, връзки.</summary>
+/// <summary>Настройка от JSON (формата е в README.md): имена, рутери, планирани рестарти, очаквани точки, връзки (картата се строи наново с Inventory.Update).</summary>
 public static class Importer
 {
     public static SetupImportResult ImportSetupJson(Engine engine, string json)
@@ -165,7 +165,6 @@ public static class Importer
             engine.Inventory.Update(d);
             res.Topology = true;
         }
-        if (res.Topology) engine.RebuildTopology();
         return res;
     }
 
