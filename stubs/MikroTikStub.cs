@@ -1,43 +1,21 @@
 // Stand-in for a MikroTik router's RouterOS API (TCP): login with =name= and =password= from the state file,
 // then "<path>/print" answered with the rows of state.tables[path]. State file:
 // {"user","password","tables":{"/system/identity":[{"name":"..."}], "/interface/wireless/registration-table":[...], ...}}.
-using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using MrezhovaKarta.Core.Routers;
 
 namespace MrezhovaKarta.Stubs;
 
-public sealed class MikroTikStub : IDisposable
+public sealed class MikroTikStub(int port, string statePath) : TcpStub(port, statePath)
 {
-    readonly TcpListener _tcp;
-    readonly string _statePath;
-
-    public MikroTikStub(int port, string statePath)
-    {
-        _statePath = statePath;
-        _tcp = new TcpListener(IPAddress.Loopback, port);
-        _tcp.Start();
-        _ = Task.Run(LoopAsync);
-    }
-
-    async Task LoopAsync()
-    {
-        while (true)
-        {
-            TcpClient c;
-            try { c = await _tcp.AcceptTcpClientAsync(); } catch (Exception) { return; }
-            _ = Task.Run(async () => { using (c) try { await SessionAsync(c.GetStream()); } catch (IOException) { } });
-        }
-    }
-
-    async Task SessionAsync(NetworkStream s)
+    protected override async Task SessionAsync(NetworkStream s)
     {
         bool loggedIn = false;
         while (true)
         {
             var words = await RouterOsApi.ReadSentenceAsync(s, CancellationToken.None);
-            var state = JsonNode.Parse(File.ReadAllText(_statePath))!;
+            var state = State;
             var ms = new MemoryStream();
             void Sentence(params string[] ws) { foreach (var w in ws) RouterOsApi.WriteWord(ms, w); ms.WriteByte(0); }
             var cmd = words.FirstOrDefault() ?? "";
@@ -60,5 +38,4 @@ public sealed class MikroTikStub : IDisposable
         }
     }
 
-    public void Dispose() => _tcp.Stop();
 }

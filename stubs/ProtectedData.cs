@@ -3,9 +3,9 @@
 // folder (~/.mrezhovakarta-dpapi.key, readable by the user only), created on first use.
 namespace System.Security.Cryptography;
 
-public enum DataProtectionScope { CurrentUser, LocalMachine }
+internal enum DataProtectionScope { CurrentUser, LocalMachine }
 
-public static class ProtectedData
+internal static class ProtectedData
 {
     static byte[] Key()
     {

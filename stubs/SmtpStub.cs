@@ -1,40 +1,17 @@
 // Stand-in for an SMTP server: one connection and one message at a time, AUTH LOGIN checked against
 // the state file's {"user","password"}; each message taken is printed and kept in Received.
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json.Nodes;
 
 namespace MrezhovaKarta.Stubs;
 
-public sealed class SmtpStub : IDisposable
+public sealed class SmtpStub(int port, string statePath) : TcpStub(port, statePath)
 {
-    readonly TcpListener _tcp;
-    readonly string _statePath;
     public List<string> Received { get; } = [];
 
-    public SmtpStub(int port, string statePath)
+    protected override async Task SessionAsync(NetworkStream s)
     {
-        _statePath = statePath;
-        _tcp = new TcpListener(IPAddress.Loopback, port);
-        _tcp.Start();
-        _ = Task.Run(LoopAsync);
-    }
-
-    async Task LoopAsync()
-    {
-        while (true)
-        {
-            TcpClient c;
-            try { c = await _tcp.AcceptTcpClientAsync(); } catch (Exception) { return; }
-            try { using (c) await SessionAsync(c.GetStream()); }
-            catch (IOException) { }
-        }
-    }
-
-    async Task SessionAsync(NetworkStream s)
-    {
-        var state = JsonNode.Parse(File.ReadAllText(_statePath))!;
+        var state = State;
         var r = new StreamReader(s, Encoding.ASCII);
         var w = new StreamWriter(s, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
         string B64(string x) => Encoding.UTF8.GetString(Convert.FromBase64String(x));
@@ -70,5 +47,4 @@ public sealed class SmtpStub : IDisposable
         }
     }
 
-    public void Dispose() => _tcp.Stop();
 }
