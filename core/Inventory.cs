@@ -33,7 +33,12 @@ public sealed class Inventory
     /// <summary>Записва няколко наведнъж и съобщава веднъж (след сканиране).</summary>
     public void UpdateAll(IEnumerable<Device> list)
     {
-        lock (_gate) foreach (var d in list) { _byMac[d.Mac] = d; _db.SaveDevice(d); }
+        lock (_gate)
+        {
+            var all = list.ToList();
+            foreach (var d in all) _byMac[d.Mac] = d;
+            _db.SaveDevices(all);
+        }
         Changed?.Invoke();
     }
 

@@ -81,8 +81,20 @@ public sealed class Db
 
     // ---- devices
     public List<Device> LoadDevices() => Query("SELECT data FROM devices", r => JsonSerializer.Deserialize<Device>(r.GetString(0))!);
-    public void SaveDevice(Device d)
-        => Exec("INSERT INTO devices(mac,data) VALUES($m,$d) ON CONFLICT(mac) DO UPDATE SET data=$d", ("$m", d.Mac), ("$d", JsonSerializer.Serialize(d)));
+    public void SaveDevice(Device d) => SaveDevices([d]);
+    /// <summary>Всички в една транзакция (след сканиране — иначе по един запис на диска за всяко устройство).</summary>
+    public void SaveDevices(IEnumerable<Device> list)
+    {
+        using var c = Open();
+        using var tx = c.BeginTransaction();
+        foreach (var d in list)
+        {
+            using var cmd = Cmd(c, "INSERT INTO devices(mac,data) VALUES($m,$d) ON CONFLICT(mac) DO UPDATE SET data=$d", [("$m", d.Mac), ("$d", JsonSerializer.Serialize(d))]);
+            cmd.Transaction = tx;
+            cmd.ExecuteNonQuery();
+        }
+        tx.Commit();
+    }
     public void DeleteDevice(string mac) => Exec("DELETE FROM devices WHERE mac=$m", ("$m", mac));
 
     // ---- routers
