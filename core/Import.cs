@@ -20,8 +20,8 @@ public static class NameImport
     public static List<Sheet> ReadFile(string path)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
-        if (ext is not (".xls" or ".xlsx")) return [ReadDelimited(Path.GetFileName(path), File.ReadAllText(path))];
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // .xls (BIFF) носи кодова страница
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // .xls (BIFF) и CSV от Excel носят кодова страница
+        if (ext is not (".xls" or ".xlsx")) return [ReadDelimited(Path.GetFileName(path), ReadText(path))];
         using var stream = File.OpenRead(path);
         using var reader = ExcelReaderFactory.CreateReader(stream);
         var sheets = new List<Sheet>();
@@ -33,6 +33,14 @@ public static class NameImport
             sheets.Add(new Sheet(reader.Name, rows));
         } while (reader.NextResult());
         return sheets;
+    }
+
+    /// <summary>UTF-8 (или по BOM); текст, който не е валиден UTF-8 (CSV от Excel), е в ANSI кодовата страница на културата.</summary>
+    static string ReadText(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        try { return new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, true), true).ReadToEnd(); }
+        catch (DecoderFallbackException) { return Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage).GetString(bytes); }
     }
 
     static Sheet ReadDelimited(string name, string text)

@@ -42,7 +42,7 @@ public static class Notifier
         return Telegram(db, c) || Mail(c) || Set(c.WebhookUrl);
     }
 
-    /// <summary>Праща по всеки настроен канал; връща по една грешка за всеки неуспял.</summary>
+    /// <summary>Праща по всеки настроен канал; връща по една грешка за всеки неуспял, без да спира другите.</summary>
     public static async Task<List<string>> SendAsync(Db db, Alert alert, CancellationToken ct = default)
     {
         var c = Load(db);
@@ -53,8 +53,7 @@ public static class Notifier
         async Task Try(string channel, Func<Task> send)
         {
             try { await send(); }
-            catch (Exception e) when (e is HttpRequestException or SmtpException or TaskCanceledException or InvalidOperationException or FormatException or IOException)
-            { errors.Add($"{channel}: {e.Message}"); }
+            catch (Exception e) { errors.Add($"{channel}: {e.Message}"); }
         }
 
         if (Telegram(db, c))
@@ -69,7 +68,7 @@ public static class Notifier
             {
                 using var smtp = new SmtpClient(c.SmtpHost, c.SmtpPort) { EnableSsl = c.SmtpSsl, Timeout = 20000 };
                 if (Set(c.SmtpUser)) smtp.Credentials = new NetworkCredential(c.SmtpUser, Secret(db, "n_smtp_pass") ?? "");
-                using var msg = new MailMessage(c.MailFrom ?? c.SmtpUser ?? throw new InvalidOperationException("Няма подател."), c.MailTo!, alert.Title, alert.Text);
+                using var msg = new MailMessage(Set(c.MailFrom) ? c.MailFrom! : c.MailTo!, c.MailTo!, alert.Title, alert.Text);
                 await smtp.SendMailAsync(msg, ct);
             });
         if (Set(c.WebhookUrl))

@@ -2,7 +2,8 @@ using System.Text.Json;
 
 namespace MrezhovaKarta.Core;
 
-public sealed class Profile
+/// <summary>Сравнява се по стойност: полето за профили избира запис от друго прочитане на списъка.</summary>
+public sealed record Profile
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

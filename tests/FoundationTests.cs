@@ -22,6 +22,7 @@ public class FoundationTests
         Assert.Equal((Profiles.NetworkDecision.Switched, first.Id), (d2, back.Id));
         Assert.Equal(2, Profiles.All().Count);
         Assert.Equal(first.Id, Profiles.Active().Id);
+        Assert.Contains(Profiles.Active(), Profiles.All()); // the profile box selects from another read of the list
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using System.Text.Json;
 using MrezhovaKarta.Core;
 using MrezhovaKarta.Core.Models;
@@ -26,6 +28,17 @@ public class ImportTests
         var c = NameImport.Extract(NameImport.ReadFile(path));
         Assert.Equal(("Офис; принтер", "list.csv", 2, false), (c[0].Name, c[0].Sheet, c[0].Row, c[0].Uncertain));
         Assert.True(c[1].Uncertain && c[2].Uncertain);
+    }
+
+    [Fact]
+    public void Csv_that_is_not_utf8_is_read_in_the_ansi_code_page_of_the_culture()
+    {
+        var path = Path.Combine(TestEnv.TempDir(), "excel.csv");
+        File.WriteAllBytes(path, CodePagesEncodingProvider.Instance.GetEncoding(1251)!.GetBytes("MAC;Име\r\nAA:00:00:00:00:01;Принтер\r\n"));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("bg-BG"); // Excel on a Bulgarian Windows
+        try { Assert.Equal("Принтер", Assert.Single(NameImport.Extract(NameImport.ReadFile(path))).Name); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -65,6 +65,17 @@ public class NotifyTests
         Assert.Empty(telegram.Received);
     }
 
+    [Fact]
+    public async Task Mail_through_a_relay_without_login_or_sender_goes_from_the_recipient()
+    {
+        var db = TestEnv.NewDb();
+        int smtp = TestEnv.FreePort();
+        using var mail = new SmtpStub(smtp, TestEnv.StateFile("{}"));
+        Notifier.Save(db, new NotifierSettings { SmtpHost = "127.0.0.1", SmtpPort = smtp, SmtpUser = "", MailTo = "you@example.org" }); // as NotifySave_Click
+        Assert.Empty(await Notifier.SendAsync(db, Offline));
+        Assert.Contains("From: you@example.org", Assert.Single(mail.Received));
+    }
+
     static string HaState => """
         {"token":"good","states":[
           {"entity_id":"device_tracker.nas","state":"home","attributes":{"friendly_name":"NAS","mac":"aa-00-00-00-00-01"}},
@@ -87,7 +98,7 @@ public class NotifyTests
     }
 
     [Fact]
-    public async Task A_wrong_home_assistant_token_fails_and_shows_in_IntegrationError_after_a_scan()
+    public async Task A_wrong_home_assistant_token_shows_in_IntegrationError_until_home_assistant_is_switched_off()
     {
         int port = TestEnv.FreePort();
         using var ha = new HaStub(port, TestEnv.StateFile(HaState));
@@ -97,7 +108,7 @@ public class NotifyTests
         e.SetHaToken("bad");
         await e.ScanNowAsync();
         Assert.Contains("401", e.IntegrationError);
-        e.SetHaToken("good");
+        e.HaUrl = null; e.SetHaToken(null); // HaSave_Click with an empty address
         await e.ScanNowAsync();
         Assert.Null(e.IntegrationError);
     }

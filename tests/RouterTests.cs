@@ -126,6 +126,32 @@ public class RouterTests
     }
 
     [Fact]
+    public async Task A_found_snmp_switch_is_named_and_read_each_scan_and_each_broken_router_alert_names_its_device()
+    {
+        var conf = Path.Combine(TestEnv.TempDir(), "snmpd.conf");
+        File.WriteAllText(conf, $"agentAddress udp:{TestLan.Ip(1)}:161\nrocommunity mktest 10.213.0.0/29\nsysName mk-switch\nsysDescr MK test switch\n");
+        using var snmpd = Process.Start(new ProcessStartInfo("ip", ["netns", "exec", "mkh1", "snmpd", "-f", "-Lo", "-C", "-c", conf]) { RedirectStandardOutput = true })!;
+        try
+        {
+            await using var e = TestEnv.LanEngine();
+            e.SnmpCommunity = "mktest";
+            e.Db.SaveRouter(new RouterConfig { Kind = RouterKind.MikroTik, Host = TestLan.Ip(2), Port = 1 }); // nothing listens there
+            var alerts = new List<Alert>();
+            e.AlertRaised += alerts.Add;
+            await e.ScanNowAsync(); // discovery finds snmpd on host 1
+            var sw = e.Inventory.Get(TestLan.Mac(1))!;
+            Assert.Equal(("snmp", "mk-switch"), (sw.AdapterHint, Inventory.DisplayName(sw)));
+            Assert.Equal(TestLan.Mac(2), Assert.Single(alerts, a => a.Kind == EventKind.ApProblem).Mac);
+            await e.ScanNowAsync();
+            var r = e.RouterResults[TestLan.Ip(1)];
+            Assert.True(r.Ok, r.Error);
+            Assert.Equal("mk-switch", r.Identity);
+            Assert.Single(e.Db.LoadRouters());
+        }
+        finally { snmpd.Kill(true); }
+    }
+
+    [Fact]
     public void OnTheEdge_needs_two_ap_changes_within_the_hour()
     {
         var now = DateTime.UtcNow;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using MrezhovaKarta.Core;
 using MrezhovaKarta.Core.Discovery;
@@ -99,5 +100,65 @@ public class ScanTests
         Assert.Contains("routeros-api", d.Services);
         Assert.Equal(("mikrotik", DeviceRole.Router), (d.AdapterHint, d.Role));
         Assert.True(RoleDetector.IsInfrastructure(d.Role));
+    }
+    [Fact]
+    public async Task Another_network_is_told_again_and_its_scan_writes_nothing_into_the_active_profile()
+    {
+        AppPaths.OverrideRoot = TestEnv.TempDir();
+        await using var e = TestEnv.LanEngine(new Db(AppPaths.DatabaseFor(Profiles.Active().Id)));
+        var told = new List<string>();
+        e.GatewayIdentified += (mac, _) => told.Add(mac);
+        var alerts = new List<Alert>();
+        e.AlertRaised += alerts.Add;
+        try
+        {
+            TestLan.Gateway(1);
+            await e.ScanNowAsync();
+            Profiles.ForGateway(told[0], "A"); // App.OnNetworkIdentified: the active profile now owns it
+            var d = e.Inventory.Get(TestLan.Mac(1))!; d.IsKey = true; e.Inventory.Update(d);
+            TestLan.Gateway(2); TestLan.Set(1, false);
+            await e.ScanNowAsync();
+        }
+        finally { TestLan.Gateway(null); TestLan.Set(1, true); }
+        Assert.Equal([TestLan.Mac(1), TestLan.Mac(2)], told);
+        Assert.True(e.Inventory.Get(TestLan.Mac(1))!.Online);
+        Assert.Empty(e.Db.Outages(DateTime.UtcNow.AddHours(-1)));
+        Assert.Empty(alerts);
+    }
+
+    [Fact]
+    public async Task A_scan_held_at_the_routers_keeps_what_changed_meanwhile_and_when_stopped_has_saved_its_outages()
+    {
+        var router = new TcpListener(IPAddress.Loopback, 0); // takes the reading's connection and holds it
+        router.Start();
+        var port = ((IPEndPoint)router.LocalEndpoint).Port;
+        var db = TestEnv.NewDb();
+        TcpClient? held = null;
+        await using (var e = TestEnv.LanEngine(db))
+        {
+            await e.ScanNowAsync();
+            var (edited, deleted) = (new RouterConfig { Kind = RouterKind.MikroTik, Host = "127.0.0.1", Port = port }, new RouterConfig { Kind = RouterKind.MikroTik, Host = "localhost", Port = port });
+            e.Db.SaveRouter(edited); e.Db.SaveRouter(deleted);
+            var scan = e.ScanNowAsync();
+            using (var c1 = await router.AcceptTcpClientAsync())
+            using (var c2 = await router.AcceptTcpClientAsync())
+            {
+                e.Inventory.Remove(TestLan.Mac(2)); // "Forget" on the device card
+                edited.DisplayName = "Главен"; e.Db.SaveRouter(edited); // the router window
+                e.Db.DeleteRouter(deleted.Id);
+            }
+            await scan;
+            Assert.Null(e.Inventory.Get(TestLan.Mac(2)));
+            var rc = Assert.Single(e.Db.LoadRouters());
+            Assert.Equal("Главен", rc.DisplayName);
+            Assert.NotNull(rc.LastError);
+
+            TestLan.Set(1, false);
+            try { _ = e.ScanNowAsync(); held = await router.AcceptTcpClientAsync(); }
+            finally { TestLan.Set(1, true); }
+        } // disposed while the routers are read: Exit or a profile switch
+        held.Dispose();
+        Assert.False(new Inventory(db).Get(TestLan.Mac(1))!.Online);
+        Assert.Null(Assert.Single(db.Outages(DateTime.UtcNow.AddHours(-1), TestLan.Mac(1))).EndUtc);
     }
 }

@@ -80,6 +80,10 @@ public sealed class TestLan
         Set(1, true); Set(2, true); Set(3, false);
     }
 
+    /// <summary>Gives mkbr0 a default route via host i, below this machine's own (metric 4000); null takes it away.</summary>
+    public static void Gateway(int? host) => TestEnv.Run("bash", "-c",
+        host is int i ? $"ip route replace default via {Ip(i)} dev {Bridge} metric 4000" : $"ip route del default dev {Bridge} || true");
+
     public static void Set(int host, bool up) => TestEnv.Run("ip", "-n", $"mkh{host}", "link", "set", "eth0", up ? "up" : "down");
 }
 

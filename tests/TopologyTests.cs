@@ -34,7 +34,7 @@ public class TopologyTests
         var sameBox = Dev(7); sameBox.Ip = pc.Ip;
         var reading = new RouterReading { Host = "10.0.0.2", Ok = true };
         reading.InterfaceSsids["wlan1"] = "Дом";
-        reading.BridgeHosts.AddRange([new(sw.Mac, "ether1"), new(pc.Mac, "ether4"), new(phone.Mac, "wlan1"), new("AA:00:00:00:00:01", "ether1")]);
+        reading.BridgeHosts.AddRange([new(sw.Mac, "ether1"), new(pc.Mac, "ether4"), new(phone.Mac, "wlan1"), new(phone.Mac, "ether2"), new("AA:00:00:00:00:01", "ether1")]);
         var root = TopologyBuilder.Build([Dev(1, DeviceRole.Gateway), sw, pc, phone, cam, tablet, sameBox],
             new Dictionary<string, RouterReading> { ["10.0.0.2"] = reading }, "10.0.0.1", "x");
 

@@ -5,7 +5,7 @@ using MrezhovaKarta.Core.Routers;
 
 namespace MrezhovaKarta.Core.Discovery;
 
-/// <summary>Какво е устройството: пробва портове и SNMP → Services, AdapterHint, Role, RoleWhy, Model.</summary>
+/// <summary>Какво е устройството: пробва портове и SNMP → Services, AdapterHint, Role, RoleWhy, Model, SelfName.</summary>
 public static class RoleDetector
 {
     static readonly (int Port, string Name)[] Ports =
@@ -27,6 +27,7 @@ public static class RoleDetector
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(3));
             sysDescr = (await Snmp.RequestAsync(ip, 161, community, Snmp.SysDescr, false, cts.Token)).Text;
+            if (await Snmp.RequestAsync(ip, 161, community, Snmp.SysName, false, cts.Token) is { Missing: false, Text: { Length: > 0 } name }) d.SelfName = name;
         }
         catch (Exception e) when (e is SocketException or TimeoutException or IOException or OperationCanceledException && !ct.IsCancellationRequested) { }
 

@@ -71,7 +71,8 @@ public static class TopologyBuilder
         var ports = readings.Values.Where(r => r.Ok && NodeOfHost(r.Host) != null)
             .SelectMany(r => r.BridgeHosts.GroupBy(h => h.Port).SelectMany(p => p.Select(h => (Sw: NodeOfHost(r.Host)!, h.Mac, h.Port, Count: p.Count(), Wifi: r.InterfaceSsids.ContainsKey(h.Port)))))
             .Where(x => !x.Wifi).ToList();
-        foreach (var n in distinct.OrderBy(n => RoleDetector.IsInfrastructure(n.Device!.Role) ? 0 : 1))
+        // Клиент, изброен от точка (Snmp, Lldp), отива под нея в стъпка 3, не по таблицата.
+        foreach (var n in distinct.Where(n => n.Device!.ApSource is not (ApSource.Snmp or ApSource.Lldp)).OrderBy(n => RoleDetector.IsInfrastructure(n.Device!.Role) ? 0 : 1))
         {
             var best = ports.Where(x => x.Mac == n.Device!.Mac && x.Sw != n).OrderBy(x => x.Count).FirstOrDefault();
             if (best.Sw != null && !IsUnder(best.Sw, n)) Put(n, best.Sw, Confidence.Confirmed, $"таблица на {best.Sw.Name}, порт {best.Port}", best.Port);
