@@ -97,13 +97,13 @@ public partial class DeviceWindow : Window
 
         // ------------------------------------------------ събитията — на едно място
         var ev = outages.Select(o => new EventRow(o.StartUtc.ToLocalTime().ToString("dd.MM HH:mm"),
-                o.EndUtc is { } end ? $"прекъсване {(int)(end - o.StartUtc).TotalMinutes} мин" : "прекъсване (продължава)", EventKind.Outage))
-            .Concat(eng.Db.RecentEvents(50, d.Mac).Select(e => new EventRow(e.TimeUtc.ToLocalTime().ToString("dd.MM HH:mm"), e.Text, e.Kind)))
-            .OrderByDescending(x => x.Time).ToList();
+                o.EndUtc is { } end ? $"прекъсване {(int)(end - o.StartUtc).TotalMinutes} мин" : "прекъсване (продължава)", EventKind.Outage, o.StartUtc))
+            .Concat(eng.Db.RecentEvents(50, d.Mac).Select(e => new EventRow(e.TimeUtc.ToLocalTime().ToString("dd.MM HH:mm"), e.Text, e.Kind, e.TimeUtc)))
+            .OrderByDescending(x => x.At).ToList();
         // хопове — ако е клиент на Wi-Fi
         ev.InsertRange(0, hops.Take(20).Select(h => new EventRow(h.TimeUtc.ToLocalTime().ToString("dd.MM HH:mm"),
-            $"Wi-Fi: {eng.ApLabel(h.FromAp)} → {eng.ApLabel(h.ToAp)}{(h.SignalDbm == null ? "" : $" ({h.SignalDbm} dBm)")}", EventKind.Roam)));
-        HistoryList.ItemsSource = ev.OrderByDescending(x => x.Time).ToList();
+            $"Wi-Fi: {eng.ApLabel(h.FromAp)} → {eng.ApLabel(h.ToAp)}{(h.SignalDbm == null ? "" : $" ({h.SignalDbm} dBm)")}", EventKind.Roam, h.TimeUtc)));
+        HistoryList.ItemsSource = ev.OrderByDescending(x => x.At).ToList();
     }
 
     // --------------------------------------------------------------- действия

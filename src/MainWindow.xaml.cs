@@ -61,15 +61,27 @@ public partial class MainWindow : Window
     /// <summary>Връща прозореца в нормалния режим след връщане от шлагбаума.</summary>
     public void AttachEngine()
     {
-        App.Engine.Inventory.Changed += () => { _dirty = true; };
-        App.Engine.StatusChanged += () => Dispatcher.BeginInvoke(UpdateStatus);
-        App.Engine.TopologyChanged += () => Dispatcher.BeginInvoke(RefreshTrees);
+        if (_attached != null)
+        {
+            _attached.Inventory.Changed -= MarkDirty;
+            _attached.StatusChanged -= OnStatusChanged;
+            _attached.TopologyChanged -= OnTopologyChanged;
+        }
+        _attached = App.Engine!;
+        _attached.Inventory.Changed += MarkDirty;
+        _attached.StatusChanged += OnStatusChanged;
+        _attached.TopologyChanged += OnTopologyChanged;
         RefreshTrees();
         _rows.Clear();
         _byMac.Clear();
         _dirty = true;
         LoadSettings();
     }
+
+    private Engine? _attached;
+    private void MarkDirty() => _dirty = true;
+    private void OnStatusChanged() => Dispatcher.BeginInvoke(UpdateStatus);
+    private void OnTopologyChanged() => Dispatcher.BeginInvoke(RefreshTrees);
 
     private void RefreshTrees()
     {

@@ -19,7 +19,8 @@ namespace MrezhovaKarta.App
         public RouterWindow(RouterConfig existing)
         {
             InitializeComponent();
-            _rc = existing ?? new RouterConfig { Kind = RouterKind.MikroTik, Host = "" };
+            // копие: „Проба“ и „Отказ“ не бива да променят записа на извикващия
+            _rc = existing is null ? new RouterConfig { Kind = RouterKind.MikroTik, Host = "" } : existing with { };
 
             KindBox.ItemsSource = new[] { "MikroTik (RouterOS API)", "Asus (HTTP)",
                                           Loc.T("RouterKindSnmp"), Loc.T("RouterKindNone") };

@@ -49,7 +49,7 @@ public sealed class Device
     public bool IsNew(DateTime nowUtc) => !InBaseline && nowUtc - FirstSeen < TimeSpan.FromDays(1);
 }
 
-public sealed class RouterConfig
+public sealed record RouterConfig
 {
     public int Id { get; set; }
     public RouterKind Kind { get; set; }
