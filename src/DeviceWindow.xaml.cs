@@ -10,7 +10,7 @@ namespace MrezhovaKarta.App;
 public partial class DeviceWindow : Window
 {
     private readonly Device _d;
-    private static readonly LinkKind[] LinkOrder = { LinkKind.Auto, LinkKind.Wired, LinkKind.Wifi2G, LinkKind.Wifi5G };
+    private static readonly LinkKind[] LinkOrder = { LinkKind.Unknown, LinkKind.Wired, LinkKind.Wifi2G, LinkKind.Wifi5G };
     private List<string> _aps = new();
     private List<Device> _others = new();
 
@@ -37,12 +37,12 @@ public partial class DeviceWindow : Window
         Row("Връзка", DeviceRow.LinkLabel(WifiAssociator.EffectiveLink(d)));
         if (d.ApHost != null)
         {
-            Row("Точка", d.ApHost + (d.ApSource == ApSource.Elimination ? " (по изключване)" : $" ({d.ApSource})"));
+            Row("Точка", d.ApHost + (d.ApSource == ApSource.Excluded ? " (по изключване)" : $" ({d.ApSource})"));
             Row("Интерфейс", d.ApInterface);
             Row("SSID", d.Ssid);
             Row("Сигнал", d.SignalDbm is { } dbm
                 ? $"{dbm} dBm · {Loc.T(SignalQuality.LangKey(SignalQuality.Of(dbm)))} ({Loc.T("SignalHeardByAp")})"
-                : d.ApSource == ApSource.Elimination ? Loc.T("NoSignalData")
+                : d.ApSource == ApSource.Excluded ? Loc.T("NoSignalData")
                 : d.ApStale ? string.Format(Loc.T("ApStaleFrom"), d.ApSeen?.ToLocalTime().ToString("dd.MM HH:mm")) : "—");
             Row("Последно на т.", d.ApSeen?.ToLocalTime().ToString("dd.MM HH:mm"));
         }
@@ -74,7 +74,7 @@ public partial class DeviceWindow : Window
         Facts.Text = sb.ToString().TrimEnd();
 
         NameBox.Text = d.ManualName ?? "";
-        LinkBox.ItemsSource = LinkOrder.Select(k => k == LinkKind.Auto ? Loc.T("CardAuto") : DeviceRow.LinkLabel(k)).ToList();
+        LinkBox.ItemsSource = LinkOrder.Select(k => k == LinkKind.Unknown ? Loc.T("CardAuto") : DeviceRow.LinkLabel(k)).ToList();
         LinkBox.SelectedIndex = Array.IndexOf(LinkOrder, d.ManualLink);
         KeyBox.IsChecked = d.IsKey;
         NoPingBox.IsChecked = d.NoPing;
@@ -82,9 +82,9 @@ public partial class DeviceWindow : Window
 
         // ----------------------------------------------- връзки
         _aps = eng.Db.LoadRouters()
-            .Where(r => r.Kind is RouterKind.AccessPoint or RouterKind.Omada or RouterKind.Mikrotik)
+            .Where(r => r.Kind is RouterKind.Vendor or RouterKind.Omada or RouterKind.MikroTik)
             .Select(r => r.Host)
-            .Concat(eng.Inventory.Snapshot().Where(x => x.Role == DeviceRole.Ap && x.Ip != null).Select(x => x.Ip!))
+            .Concat(eng.Inventory.Snapshot().Where(x => x.Role == DeviceRole.AccessPoint && x.Ip != null).Select(x => x.Ip!))
             .Distinct().ToList();
         ExpectedApBox.ItemsSource = new[] { "—" }.Concat(_aps.Select(eng.ApLabel)).ToList();
         var er = eng.LoadExpectedAp().FirstOrDefault(r => r.Mac == d.Mac);

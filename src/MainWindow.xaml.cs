@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         var today = DateTime.Today.ToUniversalTime();
         StatNew.Text = list.Count(d => !d.InBaseline && d.FirstSeen >= today).ToString();
         StatGone.Text = list.Count(d => !d.Online).ToString();
-        StatWifi.Text = list.Count(d => d.ApSource is ApSource.Position or ApSource.Hostname).ToString();
+        StatWifi.Text = list.Count(d => d.ApSource is ApSource.Snmp or ApSource.Lldp).ToString();
 
         var warnings = Warnings.Build(engine, list, CachedApName);
         WarningsList.ItemsSource = warnings;
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         var db = App.Engine.Db;
         var cfg = Notifier.Load(db);
         NNew.IsChecked = Notify.IsEnabled(db, EventKind.NewDevice);
-        NOff.IsChecked = Notify.IsEnabled(db, EventKind.Offline);
+        NOff.IsChecked = Notify.IsEnabled(db, EventKind.DeviceOffline);
         NAp.IsChecked = Notify.IsEnabled(db, EventKind.ApProblem);
         NWeak.IsChecked = Notify.IsEnabled(db, EventKind.BadSignal);
         NInfo.IsChecked = Notify.IsEnabled(db, EventKind.Info);
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     {
         var db = App.Engine.Db;
         Notify.SetEnabled(db, EventKind.NewDevice, NNew.IsChecked == true);
-        Notify.SetEnabled(db, EventKind.Offline, NOff.IsChecked == true);
+        Notify.SetEnabled(db, EventKind.DeviceOffline, NOff.IsChecked == true);
         Notify.SetEnabled(db, EventKind.ApProblem, NAp.IsChecked == true);
         Notify.SetEnabled(db, EventKind.BadSignal, NWeak.IsChecked == true);
         Notify.SetEnabled(db, EventKind.Info, NInfo.IsChecked == true);

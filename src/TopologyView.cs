@@ -128,7 +128,7 @@ public sealed class TopologyView : FrameworkElement
             {
                 var lvl = SignalQuality.Of(s);
                 v.Sig = $"{s} dBm · {Loc.T(SignalQuality.LangKey(lvl))}";
-                v.SigBrush = lvl == SignalLevel.Weak ? Weak : lvl == SignalLevel.Poor ? Red : Green;
+                v.SigBrush = lvl == SignalLevel.Fair ? Weak : lvl == SignalLevel.Bad ? Red : Green;
             }
             else // bez měření signálu
             {

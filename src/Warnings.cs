@@ -17,13 +17,13 @@ public static class Warnings
         var out_ = new List<WarningItem>();
 
         var configured = eng.Db.LoadRouters();
-        foreach (var r in configured.Where(r => r.Kind != RouterKind.ApMode && r.LastError is not null))
+        foreach (var r in configured.Where(r => r.Kind != RouterKind.Vendor && r.LastError is not null))
             out_.Add(new($"{apName(r.Host)}: {r.LastError}", true));
 
         var integrationError = eng.IntegrationError;
         if (integrationError is not null) out_.Add(new(integrationError, false));
 
-        if (!eng.Demo && configured.All(r => r.Kind == RouterKind.ApMode))
+        if (!eng.Demo && configured.All(r => r.Kind == RouterKind.Vendor))
             out_.Add(new("Съвет: добавете рутер или точка за достъп с поддържан модул (засега MikroTik или Asus) в Настройки → Рутери, за да виждате към коя точка е закачен всеки Wi-Fi уред, със сигнал и SSID.", false));
 
         foreach (var d in devices.Where(d => d.Online && d.SignalDbm is int s && SignalQuality.Of(s) == SignalLevel.Bad)
@@ -32,7 +32,7 @@ public static class Warnings
 
         var managedSsids = eng.RouterResults.Values.SelectMany(r => r.InterfaceSsids.Values)
                                                    .Select(Clean).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var r in configured.Where(r => r.Kind == RouterKind.ApMode && !string.IsNullOrWhiteSpace(r.Ssids)))
+        foreach (var r in configured.Where(r => r.Kind == RouterKind.Vendor && !string.IsNullOrWhiteSpace(r.Ssids)))
         {
             var names = r.Ssids.Split(',').Select(Clean).Where(managedSsids.Contains).ToList();
             if (names.Count > 0)
@@ -50,7 +50,7 @@ public static class Warnings
             if (WifiInsights.Better(d, eng.Db.BestSignals(d.Mac!), now) is { } better)
                 out_.Add(new($"{Inventory.DisplayName(d)}: на {apName(d.ApHost)} е с {better.CurrentSignal} dBm, а {apName(better.Ap)} го е чувала с {better.BestSignal} dBm (+{better.Gain} dB). IoT уредите не сменят сами точката.", false));
 
-        if (devices.Count(d => d.Online && d.ApSource == ApSource.Inferred) is > 0 and var inferred)
+        if (devices.Count(d => d.Online && d.ApSource == ApSource.Excluded) is > 0 and var inferred)
             out_.Add(new($"{inferred} Wi-Fi уреда са засечени „по изключване“ (не са видени на четима точка) — вероятно са на главния рутер.", false));
 
         foreach (var r in eng.RouterResults.Values)

@@ -1,13 +1,13 @@
 namespace MrezhovaKarta.Core.Models;
 
-public enum EventKind { Info, NewDevice, DeviceOffline, ApProblem, BadSignal, GotShut, PowerFlicker, Outage, Roam, Offline = DeviceOffline }
-public enum DeviceRole { Unknown, Gateway, Router, Switch, AccessPoint, Hypervisor, Ap = AccessPoint }
+public enum EventKind { Info, NewDevice, DeviceOffline, ApProblem, BadSignal, GotShut, PowerFlicker, Outage, Roam }
+public enum DeviceRole { Unknown, Gateway, Router, Switch, AccessPoint, Hypervisor }
 /// <summary>Vendor = точка за достъп без модул (само SSID-и за сравнение).</summary>
-public enum RouterKind { MikroTik, Asus, Snmp, Vendor, Omada, Mikrotik = MikroTik, ApMode = Vendor, AccessPoint = Vendor }
-public enum SignalLevel { Good, Fair, Bad, Weak = Fair, Poor = Bad }
+public enum RouterKind { MikroTik, Asus, Snmp, Vendor, Omada }
+public enum SignalLevel { Good, Fair, Bad }
 /// <summary>Snmp = в клиентската таблица на точка; Lldp = през таблиците на суич; Excluded = по изключване.</summary>
-public enum ApSource { None, Snmp, Lldp, Excluded, Position = Snmp, Hostname = Lldp, Elimination = Excluded, Inferred = Excluded }
-public enum LinkKind { Unknown, Wired, Wifi, Virtual, Wifi2G, Wifi5G, Auto = Unknown }
+public enum ApSource { None, Snmp, Lldp, Excluded }
+public enum LinkKind { Unknown, Wired, Wifi, Virtual, Wifi2G, Wifi5G }
 
 public sealed class Device
 {
