@@ -22,8 +22,8 @@ public partial class App
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var dataDir = Array.IndexOf(e.Args, "--data-dir");
-        var dataDirValue = dataDir >= 0 && dataDir + 1 < e.Args.Length ? e.Args[dataDir + 1] : null;
+        var dataDirIndex = Array.IndexOf(e.Args, "--data-dir");
+        var dataDirValue = dataDirIndex >= 0 && dataDirIndex + 1 < e.Args.Length ? e.Args[dataDirIndex + 1] : null;
         _demo = e.Args.Contains("--demo");
         if (_demo && dataDirValue == null)
             dataDirValue = Path.Combine(Path.GetTempPath(), "MrezhovaKarta-demo");
@@ -38,8 +38,7 @@ public partial class App
             return;
         }
         _showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, mutexName + ".show");
-        var t = new Thread(ShowSignalLoop) { IsBackground = true };
-        t.Start();
+        new Thread(ShowSignalLoop) { IsBackground = true }.Start();
 
         DispatcherUnhandledException += (_, ex) =>
         {

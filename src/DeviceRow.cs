@@ -75,10 +75,10 @@ public sealed partial class DeviceRow : ObservableObject
         Vendor = d.Vendor;
 
         var lk = WifiAssociator.EffectiveLink(d);
-        var kol = lk == LinkKind.Unknown && d.ApSource == ApSource.None;
-        if (kol) lk = LinkKind.Wired;
+        var wiredGuess = lk == LinkKind.Unknown && d.ApSource == ApSource.None;
+        if (wiredGuess) lk = LinkKind.Wired;
         Link = lk;
-        LinkText = LinkLabel(lk) + (kol ? "?" : "");
+        LinkText = LinkLabel(lk) + (wiredGuess ? "?" : "");
         LinkBrush = BrushFor(lk);
         Ap = d.ApSource switch
         {

@@ -56,7 +56,7 @@ public partial class ImportPreviewWindow : Window
 
     // изчакай завършването на inline-едита
     private void Grid_CellEditEnding(object? sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
-        => Dispatcher.BeginInvoke(new System.Action(UpdateCount));
+        => Dispatcher.BeginInvoke(UpdateCount);
 
     public (int written, int unchanged) Result { get; private set; }
 

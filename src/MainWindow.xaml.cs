@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         _fullPanel.Refresh();
     }
 
-    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    protected override void OnClosing(CancelEventArgs e)
     {
         e.Cancel = true;
         Hide();
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         NameRulesBox.Text = engine.Db.GetSetting("name_rules") ?? "";
 
         LanguageBox.ItemsSource = Loc.Languages;
-        LanguageBox.SelectedItem = Loc.Languages.FirstOrDefault(l => l.Item1 == Loc.Current);
+        LanguageBox.SelectedItem = Loc.Languages.FirstOrDefault(l => l.Code == Loc.Current);
         AutostartBox.IsChecked = UiSettings.Autostart;
         DonateShowBox.IsChecked = !App.Ui.HideDonate;
 
@@ -526,14 +526,13 @@ public partial class MainWindow : Window
 
     // ---------------- Профили ----------------
 
-    private async void NewProfile_Click(object sender, RoutedEventArgs e)
+    private void NewProfile_Click(object sender, RoutedEventArgs e)
     {
         var name = InputBox.Ask(this, Loc.T(nameof(Strings.NewProfile)), "");
         if (string.IsNullOrWhiteSpace(name)) return;
         var p = Profiles.Add(name.Trim());
         LoadProfiles();
         ProfileBox.SelectedItem = Profiles.All().First(x => x.Id == p.Id);
-        await Task.CompletedTask;
     }
 
     private void ImportNames_Click(object sender, RoutedEventArgs e)

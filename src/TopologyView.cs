@@ -29,34 +29,34 @@ public sealed class TopologyView : FrameworkElement
 
     private const double GX = 12, GY = 26, GS = 6, Stub = 12, GC = 14, Margin0 = 20;
 
-    private sealed class V { public required TopoNode T;
+    private sealed class NodeView { public required TopoNode T;
         public double W, H, X, Y, SW; // SW = šířka celého podstromu včetně potomků
-        public System.Windows.Media.FormattedText Title;
+        public FormattedText Title;
         public string Info, Sig; public Brush SigBrush;
         public Rect Box => new(X - W / 2, Y, W, H);
-        public List<V> Kids = [];
+        public List<NodeView> Kids = [];
         public List<object> Items = []; } // nejdřív blok listů, pak vnořené uzly
     /// <summary>Listy jednoho rodiče rozložené do sloupců.</summary>
-    private sealed class Block { public required List<List<V>> Cols;
+    private sealed class Block { public required List<List<NodeView>> Cols;
         public required List<double> ColW;
         public double SW;
         public List<double> Spines = []; } // x svislých čar jednotlivých sloupců
 
     private static SolidColorBrush Frozen(string hex)
     {
-        var b = (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(hex)!;
+        var b = (SolidColorBrush)new BrushConverter().ConvertFrom(hex)!;
         b.Freeze(); return b;
     }
 
-    private readonly List<V> _all = [];
-    private V? _root;
+    private readonly List<NodeView> _all = [];
+    private NodeView? _root;
     private double _scale = 1; private Vector _off = new(0, 0); private bool _fitted;
     private double _dpi = 1;
 
     // Tah myší: posun plochy, nebo přetažení uzlu na nového rodiče (cíl s modrým obrysem).
     private Point? _down;
     private Vector _downOff;
-    private V? _dragNode, _dragTarget;
+    private NodeView? _dragNode, _dragTarget;
     private bool _moved;
 
     /// <summary>Dvojklik na uzel.</summary>
@@ -94,9 +94,9 @@ public sealed class TopologyView : FrameworkElement
         InvalidateVisual();
     }
 
-    private V Make(TopoNode t, Func<TopoNode, bool> include)
+    private NodeView Make(TopoNode t, Func<TopoNode, bool> include)
     {
-        var v = new V { T = t };
+        var v = new NodeView { T = t };
         _all.Add(v);
         foreach (var k in t.Children.Where(include)) v.Kids.Add(Make(k, include));
         Size(v);
@@ -104,7 +104,7 @@ public sealed class TopologyView : FrameworkElement
     }
 
     /// <summary>Karta: jméno, IP·port, signál (Wi-Fi).</summary>
-    private void Size(V v)
+    private void Size(NodeView v)
     {
         var t = v.T;
         var (minW, nameSize, nameFace, nameBrush) = t.Kind is NodeKind.Wan ? (260.0, 15.0, Bold, Text)
@@ -113,9 +113,9 @@ public sealed class TopologyView : FrameworkElement
             : t.Kind is NodeKind.Unknown ? (170, 12, Bold, Muted)
             : t.Kind is NodeKind.Latch ? (148, 11.5, Face, Purple)
             : (148, 11.5, Face, Text);
-        v.Title = new System.Windows.Media.FormattedText(t.Name, System.Globalization.CultureInfo.CurrentUICulture,
+        v.Title = new FormattedText(t.Name, System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight, nameFace, nameSize, nameBrush, _dpi)
-        { MaxTextWidth = minW - (t.Kind == NodeKind.Ap ? 30 : 14), MaxLineCount = t.Kind == NodeKind.Wan ? 2 : 2,
+        { MaxTextWidth = minW - (t.Kind == NodeKind.Ap ? 30 : 14), MaxLineCount = 2,
           Trimming = TextTrimming.CharacterEllipsis, TextAlignment = t.Kind == NodeKind.Ap ? TextAlignment.Left : TextAlignment.Center };
         if (t.NameGuess || t.Kind == NodeKind.Radio) v.Title.SetFontStyle(FontStyles.Italic);
         v.W = minW;
@@ -144,7 +144,7 @@ public sealed class TopologyView : FrameworkElement
         v.H = (t.Kind == NodeKind.Wan ? 16 : 9) + v.Title.Height + (v.Info == null ? 0 : 15) + (v.Sig == null ? 0 : 14) + (t.Kind == NodeKind.Wan ? 12 : 7);
     }
 
-    private void Measure(V n)
+    private void Measure(NodeView n)
     {
         // Listy jdou do jednoho bloku se sloupci, vnořené uzly vedle něj.
         var leaves = n.Kids.Where(k => k.Kids.Count == 0).ToList();
@@ -164,9 +164,9 @@ public sealed class TopologyView : FrameworkElement
         n.SW = Math.Max(n.W, rowW);
     }
 
-    private static double SwOf(object it) => it is Block b ? b.SW : ((V)it).SW;
+    private static double SwOf(object it) => it is Block b ? b.SW : ((NodeView)it).SW;
 
-    private void Place(V n, double left, double y)
+    private void Place(NodeView n, double left, double y)
     {
         n.Y = y;
         if (n.Items.Count == 0) { n.X = left + n.SW / 2; return; }
@@ -193,7 +193,7 @@ public sealed class TopologyView : FrameworkElement
             }
             else
             {
-                var c = (V)it;
+                var c = (NodeView)it;
                 Place(c, cur, ky);
                 anchors.Add(c.X);
             }
@@ -226,7 +226,7 @@ public sealed class TopologyView : FrameworkElement
         return new Pen(Line, child.Confidence == Confidence.Guess ? 1 : 1.5);
     }
 
-    private void DrawEdges(DrawingContext dc, V n)
+    private void DrawEdges(DrawingContext dc, NodeView n)
     {
         double bottom = n.Y + n.H, hy = bottom + 13;
         foreach (var it in n.Items)
@@ -245,7 +245,7 @@ public sealed class TopologyView : FrameworkElement
             }
             else
             {
-                var c = (V)it;
+                var c = (NodeView)it;
                 Poly(dc, EdgePen(c.T, n.T), new Point(n.X, bottom), new Point(n.X, hy), new Point(c.X, hy), new Point(c.X, c.Y));
                 DrawEdges(dc, c);
             }
@@ -258,7 +258,7 @@ public sealed class TopologyView : FrameworkElement
         dc.DrawGeometry(null, pen, g);
     }
 
-    private void DrawNode(DrawingContext dc, V v)
+    private void DrawNode(DrawingContext dc, NodeView v)
     {
         var t = v.T; var r = v.Box;
         bool offline = t.Online == false;
@@ -273,7 +273,7 @@ public sealed class TopologyView : FrameworkElement
         double ty = r.Y + (t.Kind == NodeKind.Wan ? 12 : 6);
         if (t.Kind == NodeKind.Ap) // ikona Wi-Fi (Segoe MDL2 Assets E701)
         {
-            var gl = new System.Windows.Media.FormattedText("\uE701", System.Globalization.CultureInfo.InvariantCulture,
+            var gl = new FormattedText("\uE701", System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, Icons, 15, Blue, _dpi);
             dc.DrawText(gl, new Point(r.X + 7, r.Y + r.Height / 2 - gl.Height / 2));
             dc.DrawText(v.Title, new Point(r.X + 28, ty));
@@ -282,7 +282,7 @@ public sealed class TopologyView : FrameworkElement
         double iy = ty + v.Title.Height + 1;
         if (v.Info != null)
         {
-            var info = new System.Windows.Media.FormattedText(v.Info, System.Globalization.CultureInfo.CurrentUICulture,
+            var info = new FormattedText(v.Info, System.Globalization.CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight, Face, 10.5, Muted, _dpi);
             Brush? dot = t.Online is { } on ? (on ? Green : Red) : null; // tečka online/offline před textem
             double infoW = info.Width + (dot == null ? 0 : 12), ix = v.X - infoW / 2;
@@ -292,7 +292,7 @@ public sealed class TopologyView : FrameworkElement
         }
         if (v.Sig != null)
         {
-            var sig = new System.Windows.Media.FormattedText(v.Sig, System.Globalization.CultureInfo.CurrentUICulture,
+            var sig = new FormattedText(v.Sig, System.Globalization.CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight, Bold, 10.5, v.SigBrush ?? Muted, _dpi);
             // U AP zarovnáno vlevo pod název vedle ikony, jinak na střed.
             dc.DrawText(sig, new Point(t.Kind == NodeKind.Ap ? r.X + 28 : v.X - sig.Width / 2, iy));
@@ -304,7 +304,7 @@ public sealed class TopologyView : FrameworkElement
             const double gr = 8;
             var c = new Point(r.Right - 2, r.Top + 2);
             dc.DrawEllipse(GuessBg, new Pen(Weak, 1), c, gr, gr);
-            var q = new System.Windows.Media.FormattedText("?", System.Globalization.CultureInfo.InvariantCulture,
+            var q = new FormattedText("?", System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, Bold, 11, Weak, _dpi);
             dc.DrawText(q, new Point(c.X - q.Width / 2, c.Y - q.Height / 2));
         }
@@ -354,7 +354,7 @@ public sealed class TopologyView : FrameworkElement
         e.Handled = true;
     }
 
-    private V? HitNode(Point screen)
+    private NodeView? HitNode(Point screen)
     {
         var doc = (Point)((Vector)(screen - _off) / _scale);
         for (int i = _all.Count - 1; i >= 0; i--) if (_all[i].Box.Contains(doc)) return _all[i];
@@ -384,7 +384,7 @@ public sealed class TopologyView : FrameworkElement
             if (_dragNode == null) { _off = _downOff + (p - d); InvalidateVisual(); return; }
             var hit = HitNode(p);
             _dragTarget = hit is { } && hit != _dragNode && !IsUnder(hit, _dragNode) ? hit : null;
-            Cursor = _dragTarget == null ? System.Windows.Input.Cursors.No : System.Windows.Input.Cursors.Hand;
+            Cursor = _dragTarget == null ? Cursors.No : Cursors.Hand;
             InvalidateVisual();
         }
         else
@@ -394,7 +394,7 @@ public sealed class TopologyView : FrameworkElement
         }
     }
 
-    private static bool IsUnder(V maybeChild, V parent) => // uzel nejde přesunout pod vlastního potomka
+    private static bool IsUnder(NodeView maybeChild, NodeView parent) => // uzel nejde přesunout pod vlastního potomka
         parent.Kids.Contains(maybeChild) || parent.Kids.Any(k => IsUnder(maybeChild, k));
 
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
